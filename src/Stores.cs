@@ -73,7 +73,7 @@ public abstract class StoreBase : IStoreInfo
         Task.FromResult(Matching(Selections?.Where(s => s.Key != FilterKey)).Select(e => e.Filters.GetValueOrDefault(FilterKey)).Where(v => v != null).Distinct());
 
     public Task<IEnumerable<IStoreCategory>> GetCategoriesWithFilters(IStoreEntryType EntryType, Dictionary<string, string> Selections, int page, int pageSize) =>
-        Task.FromResult(Page(Matching(Selections).Select(e => e.Category).Distinct().Select(c => (IStoreCategory)new StoreCategory(c, c)), page, pageSize).Records);
+        Task.FromResult(Page<IStoreCategory>(Matching(Selections).Select(e => e.Category).Distinct().Select(c => new StoreCategory(c, c)), page, pageSize).Records);
 
     public Task<PagedRecords<IStoreEntry>> GetEntriesForCategoryWithFilters(IStoreEntryType EntryType, string CategoryId, string CategoryType, Dictionary<string, string> Selections, int page, int pageSize) =>
         Task.FromResult(Page<IStoreEntry>(Matching(Selections).Where(e => e.Category == CategoryId), page, pageSize));

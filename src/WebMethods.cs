@@ -31,7 +31,7 @@ namespace StorePlugin
         [JSONMethod, RequiresPermissions(StorePermissions.BrowseStores)]
         public IEnumerable<IStoreInfo> GetAvailableStores()
         {
-            return m_stores.Values.Cast<IStoreInfo>();
+            return m_stores.Values;
         }
 
         [JSONMethod, RequiresPermissions(StorePermissions.BrowseStores)]
